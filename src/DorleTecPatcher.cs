@@ -23,10 +23,10 @@ public static class DorleTecPatcher
 
     public static void Patch(AssemblyDefinition assembly)
     {
-        foreach (var h in Shims)
+        foreach (var row in Shims)
         {
             // Each shim fails on its own, so one bad row does not stop the others or the load.
-            try { AddForwardingOverload(assembly.MainModule, h[0], h[1], h.Skip(2).ToArray()); }
+            try { AddForwardingOverload(assembly.MainModule, row[0], row[1], row.Skip(2).ToArray()); }
             catch (System.Exception) { }
         }
     }
