@@ -86,7 +86,7 @@ public static class DorleTecPatcher
             object c = p.Constant;
             if (c is bool b) { il.Emit(b ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0); return; }
             if (c is int i) { il.Emit(OpCodes.Ldc_I4, i); return; }
-            if (c is short s) { il.Emit(OpCodes.Ldc_I4, (int)s); return; }
+            if (c is short s) { il.Emit(OpCodes.Ldc_I4, s); return; }
             if (c is byte y) { il.Emit(OpCodes.Ldc_I4, (int)y); return; }
             if (c is float f) { il.Emit(OpCodes.Ldc_R4, f); return; }
         }
