@@ -48,7 +48,7 @@ public static class DorleTecPatcher
         // If the old signature is already there, nothing is added, so patching twice leaves one
         // overload.
         if (t.Methods.Any(m => m.Name == methodName && ParamsMatch(m, oldTypes, oldTypes.Length)))
-            return; // an overload with the old signature already exists — do nothing
+            return;
 
         // The target must have extra parameters and its leading parameters must match the old
         // types in order.
